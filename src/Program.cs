@@ -185,11 +185,11 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
             // is support #0 and Unregister is support #1.
             CreateTask(scope, instance, true, 0, "Website", WebsiteUrl, "");
             // The Unregister task runs this tool again. With extension "sav" its arguments become
-            // "-x <guid> -a sav", where the GUID is written in lowercase hyphenated form.
-            string TaskOpts = "-x " + instance.ToString();
+            // "-x -r sav".
+            string TaskOpts = "-x";
             if (RichSaveExt.Length > 0)
             {
-                TaskOpts += " -a " + RichSaveExt;
+                TaskOpts += " -r " + RichSaveExt;
             }
             // This task expects RegisterGame.exe to sit directly in the install folder.
             CreateTask(scope, instance, true, 1, "Unregister", InstallPath + "\\RegisterGame.exe", TaskOpts);
@@ -241,7 +241,7 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
             try
             {
                 int i;
-                bool AllUsers = true;
+                bool AllUsers = false;
                 bool RemoveGame = false;
                 string RichSaveExt = "";
                 Guid GameInstance = new Guid(GameInstanceGuid);
