@@ -62,10 +62,10 @@ static void PutString(FILE *f, const char16_t *s)
  */
 static int Update(size_t KeyFields, const char *Format, ...)
 {
-    char *entry = NULL, *old = NULL, *line, *next;
-    size_t entryLength, keyLength = 0, oldSize = 0, i;
+    char *entry = NULL, *content = NULL, *line = NULL;
+    size_t entryLength, keyLength = 0, contentLength, lineSize = 0, i;
     const char *path = getenv("GAMEUX_STORE");
-    FILE *f = open_memstream(&entry, &entryLength);
+    FILE *f = open_memstream(&entry, &entryLength), *kept;
     va_list args;
 
     va_start(args, Format);
@@ -103,38 +103,35 @@ static int Update(size_t KeyFields, const char *Format, ...)
     {
         path = "gameux.txt";
     }
+    kept = open_memstream(&content, &contentLength);
     f = fopen(path, "r");
-    if (f)
+    while (f && getline(&line, &lineSize, f) > 0)
     {
-        if (getdelim(&old, &oldSize, '\0', f) < 0 && old)
-        {
-            old[0] = '\0';
-        }
-        fclose(f);
-    }
-    f = fopen(path, "w");
-    if (!f)
-    {
-        free(old);
-        free(entry);
-        return 1;
-    }
-    for (line = old; line && *line; line = next)
-    {
-        next = strchr(line, '\n');
-        next = next ? next + 1 : line + strlen(line);
         if (strncmp(line, entry, keyLength) != 0)
         {
-            fwrite(line, 1, next - line, f);
+            fputs(line, kept);
         }
+    }
+    if (f)
+    {
+        fclose(f);
     }
     if (KeyFields < strlen(Format))
     {
         entry[entryLength - 1] = '\n';
-        fputs(entry, f);
+        fputs(entry, kept);
     }
-    free(old);
+    fclose(kept);
+    free(line);
     free(entry);
+    f = fopen(path, "w");
+    if (!f)
+    {
+        free(content);
+        return 1;
+    }
+    fwrite(content, 1, contentLength, f);
+    free(content);
     return fclose(f) != 0;
 }
 
