@@ -175,7 +175,7 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
             if (RichSaveExt.Length > 0)
             {
                 Console.Write("Registering extension '{0}' with Rich Save Game handler...", RichSaveExt);
-                GameuxInstallHelper.SetupRichSavedGames(RichSaveExt, InstallPath, ExePath);
+                GameuxInstallHelper.SetupRichSavedGames(RichSaveExt, ExePath, "");
                 Console.WriteLine("Done!");
             }
 
