@@ -21,8 +21,8 @@ namespace RegisterGame
 
     /// <summary>
     /// Thin P/Invoke wrappers over GameuxInstallHelper.dll. With CharSet.Auto, LPTStr strings are
-    /// marshalled as Unicode on NT-based Windows. Each call returns an int status from the native
-    /// side.
+    /// marshalled as Unicode on NT-based Windows. Each call returns an HRESULT from the native
+    /// side, negative on failure.
     /// </summary>
     public static class GameuxInstallHelper
     {
@@ -163,19 +163,19 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
             instance = new Guid(GameInstanceGuid);
             Console.WriteLine("Generated GUID: {0}", instance);
             Console.Write("Adding to Game Explorer...");
-            GameuxInstallHelper.AddToGameExplorer(ExePath, InstallPath, scope, ref instance);
+            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.AddToGameExplorer(ExePath, InstallPath, scope, ref instance));
             Console.WriteLine("Done!");
             Console.Write("Registering with MediaCenter...");
             // The exe is passed both as the GDF binary and as the launch target, with no
             // command-line arguments.
-            GameuxInstallHelper.RegisterWithMediaCenter(ExePath, InstallPath, scope, ExePath, "", true);
+            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.RegisterWithMediaCenter(ExePath, InstallPath, scope, ExePath, "", true));
             Console.WriteLine("Done!");
 
             // An empty extension means no rich saved-game handler. Uninstall makes the same check.
             if (RichSaveExt.Length > 0)
             {
                 Console.Write("Registering extension '{0}' with Rich Save Game handler...", RichSaveExt);
-                GameuxInstallHelper.SetupRichSavedGames(RichSaveExt, ExePath, "");
+                System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.SetupRichSavedGames(RichSaveExt, ExePath, ""));
                 Console.WriteLine("Done!");
             }
 
@@ -205,7 +205,7 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
             // task #0, Play: <exe> ()...".
             Console.Write("Creating {3} task #{4}, {0}: {1} ({2})...", name, path, opts,
                 support?"support":"play", id);
-            GameuxInstallHelper.CreateTask(scope, ref instance, support, id, name, path, opts);
+            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.CreateTask(scope, ref instance, support, id, name, path, opts));
             Console.WriteLine("Done!");
         }
 
@@ -216,25 +216,25 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
         static void UninstallGame(string ExePath, string InstallPath, Guid GameInstance, string RichSaveExt)
         {
             Console.Write("Removing from Media Center...");
-            GameuxInstallHelper.UnRegisterWithMediaCenter(InstallPath, GameInstallScope.AllUsers, ExePath, true);
+            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.UnRegisterWithMediaCenter(InstallPath, GameInstallScope.AllUsers, ExePath, true));
             Console.WriteLine("Done!");
             Console.Write("Removing from Game Explorer...");
-            GameuxInstallHelper.RemoveFromGameExplorer(ref GameInstance);
+            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.RemoveFromGameExplorer(ref GameInstance));
             Console.WriteLine("Done!");
             Console.Write("Removing tasks...");
-            GameuxInstallHelper.RemoveTasks(ref GameInstance);
+            System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.RemoveTasks(ref GameInstance));
             Console.WriteLine("Done!");
             if (RichSaveExt.Length > 0)
             {
                 Console.Write("Removing registration for extension '{0}'...", RichSaveExt);
-                GameuxInstallHelper.RemoveRichSavedGames(RichSaveExt);
+                System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(GameuxInstallHelper.RemoveRichSavedGames(RichSaveExt));
                 Console.WriteLine("Done!");
             }
         }
 
         /// <summary>
-        /// The exit code is 1 only for -r without an extension. Help, install, uninstall and any
-        /// exception caught below all return 0.
+        /// The exit code is 1 for -r without an extension and for any exception caught below, such
+        /// as a failure status from the native side. Help, install and uninstall return 0.
         /// </summary>
         static int Main(string[] args)
         {
@@ -252,7 +252,7 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
                 {
                     // An argument without a leading '-' ends option parsing, and everything after
                     // it is ignored. An empty argument has no first character, so indexing it
-                    // throws and the outer catch ends the run with exit code 0 before anything is
+                    // throws and the outer catch ends the run with exit code 1 before anything is
                     // registered.
                     if (!args[i][0].Equals('-'))
                     {
@@ -300,8 +300,11 @@ CharSet = System.Runtime.InteropServices.CharSet.Auto)]
                InstallGame(ExePath, InstallPath, RichSaveExt, AllUsers);
 
             }
-            catch (Exception)
-            {}
+            catch (Exception e)
+            {
+                Console.WriteLine("ERROR: {0}", e.Message);
+                return 1;
+            }
             
             return 0;
         }

@@ -12,6 +12,8 @@
 #include <string.h>
 #include <uchar.h>
 
+#define E_FAIL ((int)0x80004005)
+
 typedef struct
 {
     unsigned int Data1;
@@ -58,7 +60,7 @@ static void PutString(FILE *f, const char16_t *s)
  * Builds an entry from the fields that Format names ('s' text, 'w' UTF-16 string, 'g' GUID, 'd'
  * int), joined by tabs. Its first KeyFields fields are its key: every line of the store that
  * begins with them goes, and the entry is added unless it holds no more than its key. Returns 0,
- * or 1 when the store cannot be written.
+ * or the failing HRESULT E_FAIL when the store cannot be written.
  */
 static int Update(size_t KeyFields, const char *Format, ...)
 {
@@ -128,11 +130,11 @@ static int Update(size_t KeyFields, const char *Format, ...)
     if (!f)
     {
         free(content);
-        return 1;
+        return E_FAIL;
     }
     fwrite(content, 1, contentLength, f);
     free(content);
-    return fclose(f) != 0;
+    return fclose(f) != 0 ? E_FAIL : 0;
 }
 
 int AddToGameExplorer(const char16_t *GdfBinaryPath, const char16_t *GameInstallPath, int InstallScope,
